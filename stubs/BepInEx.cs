@@ -21,13 +21,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPluginAttribute(string guid, string name, string version)
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 
