@@ -87,8 +87,9 @@ public class JobTests
     {
         var (plugin, log) = Load();
 
-        Assert.Contains("[General]", File.ReadAllText(plugin.Config.ConfigFilePath));
-        Assert.Contains("Enabled = true", File.ReadAllText(plugin.Config.ConfigFilePath));
+        string config = File.ReadAllText(plugin.Config.ConfigFilePath);
+        Assert.Contains("[General]", config);
+        Assert.Contains("Enabled = true", config);
         Assert.Contains("MoonScrap_Rework 0.2.1 załadowany.", log);
         Assert.Single(Harmony.GetPatchInfo(typeof(RoundManager).GetMethod("SpawnScrapInLevel")).Prefixes);
         Assert.Single(Harmony.GetPatchInfo(typeof(StartOfRound).GetMethod("Start")).Postfixes);
