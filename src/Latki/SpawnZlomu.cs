@@ -3,8 +3,8 @@
  * config entries when the ship starts. Spawnuj draws a target from the moon's pool, adds credits
  * for extra item counts and may switch to a round of one item type. It then spawns weighted random
  * items on map scrap nodes until their total value reaches the target. The spawned objects and
- * their values go to the game's sync coroutine, and if anything throws, the prefix lets the
- * original method run.
+ * their values go to the game's sync coroutine, and if anything throws before the first item is
+ * spawned, the prefix lets the original method run.
  */
 using System;
 using System.Collections.Generic;
@@ -113,73 +113,82 @@ namespace MoonScrap_Rework.Latki
             int proby = 0;
             // Stops once the sum reaches the target, so the last item can overshoot it; skipped
             // attempts still count in proby.
-            while (suma < cel && obiekty.Count < limitSzt && proby < limitSzt * 4)
+            try
             {
-                proby++;
-                int typ = wajchowy != -1 ? wajchowy : rm.GetRandomWeightedIndex(wagi);
-                Item zlom = k.spawnableScrap[typ].spawnableItem;
-                if (zlom == null)
+                while (suma < cel && obiekty.Count < limitSzt && proby < limitSzt * 4)
                 {
-                    continue;
-                }
+                    proby++;
+                    int typ = wajchowy != -1 ? wajchowy : rm.GetRandomWeightedIndex(wagi);
+                    Item zlom = k.spawnableScrap[typ].spawnableItem;
+                    if (zlom == null)
+                    {
+                        continue;
+                    }
 
-                // miejsca dopuszczone do przedmiotu (bez typów miejsc lub w rundzie jednego przedmiotu: wszystkie gniazda)
-                List<RandomScrapSpawn> miejsca = zlom.spawnPositionTypes != null && zlom.spawnPositionTypes.Count > 0 && wajchowy == -1
-                    ? gniazda.Where(p => (zlom.spawnPositionTypes.Contains(p.spawnableItems) && !p.spawnUsed)).ToList()
-                    : gniazda.ToList();
-                if (miejsca.Count == 0)
-                {
-                    continue;
-                }
-
-                // bez powtarzania już użytych miejsc
-                if (indyJedz.Count > 0 && ostatnie != null && miejsca.Contains(ostatnie))
-                {
-                    miejsca.RemoveAll(indyJedz.Contains);
+                    // miejsca dopuszczone do przedmiotu (bez typów miejsc lub w rundzie jednego przedmiotu: wszystkie gniazda)
+                    List<RandomScrapSpawn> miejsca = zlom.spawnPositionTypes != null && zlom.spawnPositionTypes.Count > 0 && wajchowy == -1
+                        ? gniazda.Where(p => (zlom.spawnPositionTypes.Contains(p.spawnableItems) && !p.spawnUsed)).ToList()
+                        : gniazda.ToList();
                     if (miejsca.Count == 0)
                     {
-                        indyJedz.Clear(); continue;
+                        continue;
                     }
-                }
 
-                RandomScrapSpawn miejsce = miejsca[rnd.Next(0, miejsca.Count)];
-                ostatnie = miejsce;
-                indyJedz.Add(miejsce);
+                    // bez powtarzania już użytych miejsc
+                    if (indyJedz.Count > 0 && ostatnie != null && miejsca.Contains(ostatnie))
+                    {
+                        miejsca.RemoveAll(indyJedz.Contains);
+                        if (miejsca.Count == 0)
+                        {
+                            indyJedz.Clear(); continue;
+                        }
+                    }
 
-                // pozycja sztuki
-                Vector3 na;
-                if (miejsce.spawnedItemsCopyPosition) // gniazdo z kopiowaną pozycją
-                {
-                    // Marking the node used keeps it out of the filtered candidate lists on later
-                    // attempts.
-                    miejsce.spawnUsed = true;
-                    na = miejsce.spawnWithParent != null ? miejsce.spawnWithParent.transform.position : miejsce.transform.position;
-                }
-                else
-                {
-                    // Takes a nav-mesh point within the node's range using rnd, then lifts it by
-                    // the item's vertical offset.
-                    na = rm.GetRandomNavMeshPositionInBoxPredictable(miejsce.transform.position, miejsce.itemSpawnRange, rm.navHit, rnd) + UnityEngine.Vector3.up * zlom.verticalOffset;
-                }
+                    RandomScrapSpawn miejsce = miejsca[rnd.Next(0, miejsca.Count)];
+                    ostatnie = miejsce;
+                    indyJedz.Add(miejsce);
 
-                // od teraz spawnowanie sztuki
-                GameObject spawn = UnityEngine.Object.Instantiate(zlom.spawnPrefab, na, Quaternion.identity, null);
-                GrabbableObject przedmiot = spawn.GetComponent<GrabbableObject>();
-                przedmiot.transform.rotation = Quaternion.Euler(przedmiot.itemProperties.restingRotation);
-                przedmiot.fallTime = 0f;
-                // Next excludes maxValue and the cast truncates; for example, a range of 20..41
-                // drawing 30 at multiplier 0.4 gives 12.
-                int wartosc = (int)(rnd.Next(zlom.minValue, zlom.maxValue) * rm.scrapValueMultiplier);
-                if (wajchowy != -1)
-                {
-                    wartosc = Mathf.Clamp(wartosc, 50, 170);
+                    // pozycja sztuki
+                    Vector3 na;
+                    if (miejsce.spawnedItemsCopyPosition) // gniazdo z kopiowaną pozycją
+                    {
+                        // Marking the node used keeps it out of the filtered candidate lists on later
+                        // attempts.
+                        miejsce.spawnUsed = true;
+                        na = miejsce.spawnWithParent != null ? miejsce.spawnWithParent.transform.position : miejsce.transform.position;
+                    }
+                    else
+                    {
+                        // Takes a nav-mesh point within the node's range using rnd, then lifts it by
+                        // the item's vertical offset.
+                        na = rm.GetRandomNavMeshPositionInBoxPredictable(miejsce.transform.position, miejsce.itemSpawnRange, rm.navHit, rnd) + UnityEngine.Vector3.up * zlom.verticalOffset;
+                    }
+
+                    // od teraz spawnowanie sztuki
+                    GameObject spawn = UnityEngine.Object.Instantiate(zlom.spawnPrefab, na, Quaternion.identity, null);
+                    GrabbableObject przedmiot = spawn.GetComponent<GrabbableObject>();
+                    przedmiot.transform.rotation = Quaternion.Euler(przedmiot.itemProperties.restingRotation);
+                    przedmiot.fallTime = 0f;
+                    // Next excludes maxValue and the cast truncates; for example, a range of 20..41
+                    // drawing 30 at multiplier 0.4 gives 12.
+                    int wartosc = (int)(rnd.Next(zlom.minValue, zlom.maxValue) * rm.scrapValueMultiplier);
+                    if (wajchowy != -1)
+                    {
+                        wartosc = Mathf.Clamp(wartosc, 50, 170);
+                    }
+                    przedmiot.scrapValue = wartosc;
+                    NetworkObject net = spawn.GetComponent<NetworkObject>();
+                    net.Spawn(destroyWithScene: false);
+                    obiekty.Add(net);
+                    wartosci.Add(wartosc);
+                    suma += wartosc;
                 }
-                przedmiot.scrapValue = wartosc;
-                NetworkObject net = spawn.GetComponent<NetworkObject>();
-                net.Spawn(destroyWithScene: false);
-                obiekty.Add(net);
-                wartosci.Add(wartosc);
-                suma += wartosc;
+            }
+            catch (Exception e) when (obiekty.Count > 0)
+            {
+                // Scrap already spawned stays and goes to the sync below, so the game's spawn must
+                // not run as well; only a failure before the first item falls back to it.
+                Plugin.Log.LogError($"Spawn według puli przerwany po {obiekty.Count} szt.: {e}");
             }
 
             // Reaching the limit takes priority in the log suffix; a shortfall from any other
