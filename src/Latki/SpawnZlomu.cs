@@ -64,30 +64,30 @@ namespace MoonScrap_Rework.Latki
             cel += dodatek;
 
             // rzadka runda jednego przedmiotu (2 losowania jak w grze)
-            int wajchowy = -1;
+            int jedynyTyp = -1;
             // Draws 0..20 out of 500 start this round, a 21 in 500 chance.
             if (rnd.Next(0, 500) <= 20)
             {
-                wajchowy = rnd.Next(0, k.spawnableScrap.Count);
+                jedynyTyp = rnd.Next(0, k.spawnableScrap.Count);
                 bool nadaje = false;
                 // Up to two picked indices are checked for rarity of at least 5 and a one-handed
                 // item. A new index is drawn after each failed check, so the index kept after two
                 // failures is unchecked.
                 for (int probka = 0; probka < 2; probka++)
                 {
-                    SpawnableItemWithRarity w = k.spawnableScrap[wajchowy];
+                    SpawnableItemWithRarity w = k.spawnableScrap[jedynyTyp];
                     if (w.rarity >= 5 && !w.spawnableItem.twoHanded)
                     {
                         nadaje = true;
                         break;
                     }
-                    wajchowy = rnd.Next(0, k.spawnableScrap.Count);
+                    jedynyTyp = rnd.Next(0, k.spawnableScrap.Count);
                 }
                 // If no pick qualified, 60 of 100 outcomes cancel the round; otherwise the last
                 // draw is kept.
                 if (!nadaje && rnd.Next(0, 100) < 60)
                 {
-                    wajchowy = -1;
+                    jedynyTyp = -1;
                 }
             }
 
@@ -104,7 +104,7 @@ namespace MoonScrap_Rework.Latki
 
             // gniazda złomu na mapie
             RandomScrapSpawn[] gniazda = UnityEngine.Object.FindObjectsOfType<RandomScrapSpawn>();
-            List<RandomScrapSpawn> indyJedz = new List<RandomScrapSpawn>();
+            List<RandomScrapSpawn> uzyteMiejsca = new List<RandomScrapSpawn>();
             RandomScrapSpawn ostatnie = null;
 
             List<NetworkObjectReference> obiekty = new List<NetworkObjectReference>();
@@ -118,7 +118,7 @@ namespace MoonScrap_Rework.Latki
                 while (suma < cel && obiekty.Count < limitSzt && proby < limitSzt * 4)
                 {
                     proby++;
-                    int typ = wajchowy != -1 ? wajchowy : rm.GetRandomWeightedIndex(wagi);
+                    int typ = jedynyTyp != -1 ? jedynyTyp : rm.GetRandomWeightedIndex(wagi);
                     Item zlom = k.spawnableScrap[typ].spawnableItem;
                     if (zlom == null)
                     {
@@ -126,7 +126,7 @@ namespace MoonScrap_Rework.Latki
                     }
 
                     // miejsca dopuszczone do przedmiotu (bez typów miejsc lub w rundzie jednego przedmiotu: wszystkie gniazda)
-                    List<RandomScrapSpawn> miejsca = zlom.spawnPositionTypes != null && zlom.spawnPositionTypes.Count > 0 && wajchowy == -1
+                    List<RandomScrapSpawn> miejsca = zlom.spawnPositionTypes != null && zlom.spawnPositionTypes.Count > 0 && jedynyTyp == -1
                         ? gniazda.Where(p => (zlom.spawnPositionTypes.Contains(p.spawnableItems) && !p.spawnUsed)).ToList()
                         : gniazda.ToList();
                     if (miejsca.Count == 0)
@@ -135,44 +135,44 @@ namespace MoonScrap_Rework.Latki
                     }
 
                     // bez powtarzania już użytych miejsc
-                    if (indyJedz.Count > 0 && ostatnie != null && miejsca.Contains(ostatnie))
+                    if (uzyteMiejsca.Count > 0 && ostatnie != null && miejsca.Contains(ostatnie))
                     {
-                        miejsca.RemoveAll(indyJedz.Contains);
+                        miejsca.RemoveAll(uzyteMiejsca.Contains);
                         if (miejsca.Count == 0)
                         {
-                            indyJedz.Clear(); continue;
+                            uzyteMiejsca.Clear(); continue;
                         }
                     }
 
                     RandomScrapSpawn miejsce = miejsca[rnd.Next(0, miejsca.Count)];
                     ostatnie = miejsce;
-                    indyJedz.Add(miejsce);
+                    uzyteMiejsca.Add(miejsce);
 
                     // pozycja sztuki
-                    Vector3 na;
+                    Vector3 pozycja;
                     if (miejsce.spawnedItemsCopyPosition) // gniazdo z kopiowaną pozycją
                     {
                         // Marking the node used keeps it out of the filtered candidate lists on later
                         // attempts.
                         miejsce.spawnUsed = true;
-                        na = miejsce.spawnWithParent != null ? miejsce.spawnWithParent.transform.position : miejsce.transform.position;
+                        pozycja = miejsce.spawnWithParent != null ? miejsce.spawnWithParent.transform.position : miejsce.transform.position;
                     }
                     else
                     {
                         // Takes a nav-mesh point within the node's range using rnd, then lifts it by
                         // the item's vertical offset.
-                        na = rm.GetRandomNavMeshPositionInBoxPredictable(miejsce.transform.position, miejsce.itemSpawnRange, rm.navHit, rnd) + UnityEngine.Vector3.up * zlom.verticalOffset;
+                        pozycja = rm.GetRandomNavMeshPositionInBoxPredictable(miejsce.transform.position, miejsce.itemSpawnRange, rm.navHit, rnd) + UnityEngine.Vector3.up * zlom.verticalOffset;
                     }
 
                     // od teraz spawnowanie sztuki
-                    GameObject spawn = UnityEngine.Object.Instantiate(zlom.spawnPrefab, na, Quaternion.identity, null);
+                    GameObject spawn = UnityEngine.Object.Instantiate(zlom.spawnPrefab, pozycja, Quaternion.identity, null);
                     GrabbableObject przedmiot = spawn.GetComponent<GrabbableObject>();
                     przedmiot.transform.rotation = Quaternion.Euler(przedmiot.itemProperties.restingRotation);
                     przedmiot.fallTime = 0f;
                     // Next excludes maxValue and the cast truncates; for example, a range of 20..41
                     // drawing 30 at multiplier 0.4 gives 12.
                     int wartosc = (int)(rnd.Next(zlom.minValue, zlom.maxValue) * rm.scrapValueMultiplier);
-                    if (wajchowy != -1)
+                    if (jedynyTyp != -1)
                     {
                         wartosc = Mathf.Clamp(wartosc, 50, 170);
                     }
@@ -197,7 +197,7 @@ namespace MoonScrap_Rework.Latki
                 ? $" (limit {limitSzt} szt.)"
                 : suma < cel ? " (zabrakło miejsc spawnu)" : "";
             Plugin.Log.LogInfo($"{k.PlanetName}: pula {cel:0} kr (zakres {puleMin}–{puleMax}{(dodatek > 0f ? $", +{dodatek:0} za {dodatekSzt} szt. dodatku gry" : "")}), złom: {obiekty.Count} szt. za {suma} kr" +
-                (wajchowy != -1 ? $", runda jednego przedmiotu ({k.spawnableScrap[wajchowy].spawnableItem.itemName})" : "") + ukrocenie + ".");
+                (jedynyTyp != -1 ? $", runda jednego przedmiotu ({k.spawnableScrap[jedynyTyp].spawnableItem.itemName})" : "") + ukrocenie + ".");
 
             // synchronizacja wartości złomu z klientami
             rm.StartCoroutine(rm.waitForScrapToSpawnToSync(obiekty.ToArray(), wartosci.ToArray()));
