@@ -20,7 +20,7 @@ namespace MoonScrap_Rework
 
         private void Awake()
         {
-            Log = base.Logger;
+            Log = Logger;
             Konfig = Config;
             Wlaczony = Config.Bind("General", "Enabled", true,
                 "true = scrap spawns until the value pool is filled, false = vanilla scrap spawning (restart the game after changing).");

@@ -127,7 +127,7 @@ namespace MoonScrap_Rework.Latki
 
                     // miejsca dopuszczone do przedmiotu (bez typów miejsc lub w rundzie jednego przedmiotu: wszystkie gniazda)
                     List<RandomScrapSpawn> miejsca = zlom.spawnPositionTypes != null && zlom.spawnPositionTypes.Count > 0 && jedynyTyp == -1
-                        ? gniazda.Where(p => (zlom.spawnPositionTypes.Contains(p.spawnableItems) && !p.spawnUsed)).ToList()
+                        ? gniazda.Where(p => zlom.spawnPositionTypes.Contains(p.spawnableItems) && !p.spawnUsed).ToList()
                         : gniazda.ToList();
                     if (miejsca.Count == 0)
                     {
@@ -161,7 +161,7 @@ namespace MoonScrap_Rework.Latki
                     {
                         // Takes a nav-mesh point within the node's range using rnd, then lifts it by
                         // the item's vertical offset.
-                        pozycja = rm.GetRandomNavMeshPositionInBoxPredictable(miejsce.transform.position, miejsce.itemSpawnRange, rm.navHit, rnd) + UnityEngine.Vector3.up * zlom.verticalOffset;
+                        pozycja = rm.GetRandomNavMeshPositionInBoxPredictable(miejsce.transform.position, miejsce.itemSpawnRange, rm.navHit, rnd) + Vector3.up * zlom.verticalOffset;
                     }
 
                     // od teraz spawnowanie sztuki
